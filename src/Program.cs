@@ -102,7 +102,7 @@ namespace dnget
                 BreakURL = PassedURL.Split(new char[] { ':' }, 2);
                 if (BreakURL.Length == 2)
                 {
-                    if ("http~https".Contains(BreakURL[0]))
+                    if (BreakURL[0].ToLower() == "http" || BreakURL[0].ToLower() == "https")
                     { // Protocol is http or https.
                         // The original string is returned unchanged. Any other scheme leaves URL
                         // empty, and the caller treats empty as invalid.
@@ -128,11 +128,12 @@ namespace dnget
             CmdReturn CmdReturnData = new CmdReturn();
 
             string URL = ResourceName;
+            System.Net.HttpWebResponse resp = null;
            
             try
             {   // Make request
                 System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(URL);
-                System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse();
+                resp = (System.Net.HttpWebResponse)req.GetResponse();
                 
                 System.IO.Stream theStream = resp.GetResponseStream();
                 string ReturnFile;
@@ -167,14 +168,13 @@ namespace dnget
                 }
                 else
                 {
-                    System.IO.FileStream FS = new System.IO.FileStream(CmdReturnData.ResultFilename, System.IO.FileMode.Create, System.IO.FileAccess.Write);
-                    CopyStream(theStream, FS);
-                    FS.Close();
-                    FS.Dispose();
+                    using (System.IO.FileStream FS = new System.IO.FileStream(CmdReturnData.ResultFilename, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+                    {
+                        CopyStream(theStream, FS);
+                    }
                 }
 
-                // The response stream is released on the success path only; on an exception
-                // control jumps straight to the catch block.
+                // The response itself is closed in the finally block, also after an exception.
                 theStream.Dispose();
             }
             catch (Exception e)
@@ -184,6 +184,13 @@ namespace dnget
                 // Clearing the name signals failure to MainProcess, which then prints no success
                 // line.
                 CmdReturnData.ResultFilename = "";
+            }
+            finally
+            {
+                if (resp != null)
+                {
+                    resp.Close();
+                }
             }
             return CmdReturnData;
 
@@ -283,9 +290,9 @@ namespace dnget
         /// <param name="output">The stream representing the local file.</param>
         protected static void CopyStream(System.IO.Stream input, System.IO.Stream output)
         {
-            // Counts read calls, not seconds. With 4096 reads of at most 4096 bytes each, copying
-            // stops after at most 16,777,216 bytes (16 MiB).
-            int timeout = 4096;
+            // Counts bytes, not seconds: copying fails once more than 16,777,216 bytes (16 MiB)
+            // have been read.
+            long timeout = 4096L * 4096;
             byte[] buffer = new byte[4096];
             int bytesRead;
             while (true)
@@ -296,15 +303,13 @@ namespace dnget
                     return;
                 }
                 output.Write(buffer, 0, bytesRead);
-                // The counter drops once per successful read, so small reads from a slow stream
-                // use up the limit faster than full buffers do.
-                timeout--;
-                if (timeout == 0)
+                // The counter drops by the bytes read, so small reads from a slow stream use up
+                // the limit no faster than full buffers do.
+                timeout -= bytesRead;
+                if (timeout < 0)
                 {
-                    Console.WriteLine("Timeout or download too large.");
-                    // Returning here leaves a truncated file on disk, and the caller still reports
-                    // the name as received.
-                    return;
+                    // The caller's catch block reports this as a failed download.
+                    throw new System.IO.IOException("Timeout or download too large.");
                 }
             }
         }

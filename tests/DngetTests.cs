@@ -60,8 +60,16 @@ namespace dnget.Tests
                     if (Served.TryGetValue(ctx.Request.Url!.AbsolutePath, out var item))
                     {
                         ctx.Response.ContentType = item.Type;
-                        ctx.Response.ContentLength64 = item.Body.Length;
-                        await ctx.Response.OutputStream.WriteAsync(item.Body);
+                        if (ctx.Request.Url.AbsolutePath == "/chunked")
+                        { // 512-byte chunks, so dnget reads the body in many short reads
+                            ctx.Response.SendChunked = true;
+                            for (int i = 0; i < item.Body.Length; i += 512) await ctx.Response.OutputStream.WriteAsync(item.Body.AsMemory(i, 512));
+                        }
+                        else
+                        {
+                            ctx.Response.ContentLength64 = item.Body.Length;
+                            await ctx.Response.OutputStream.WriteAsync(item.Body);
+                        }
                     }
                     else
                     {
@@ -178,8 +186,14 @@ namespace dnget.Tests
         public void CopyStopsAt16MiB()
         {
             string output = Run(Url("/big", "application/octet-stream", new byte[17 * 1000 * 1000]), "big.bin");
+            Assert.Contains("Error processing", output);
             Assert.Contains("Timeout or download too large.", output);
-            Assert.InRange(new FileInfo(Path.Combine(Dir, "big.bin")).Length, 1, 16 * 1024 * 1024);
+            Assert.DoesNotContain("was received", output);
+
+            byte[] body = new byte[3 * 1024 * 1024];
+            new Random(1).NextBytes(body);
+            Assert.Contains("chunked.bin was received.", Run(Url("/chunked", "application/octet-stream", body), "chunked.bin"));
+            Assert.Equal(body, File.ReadAllBytes(Path.Combine(Dir, "chunked.bin")));
         }
     }
 }
