@@ -290,9 +290,8 @@ namespace dnget
         /// <param name="output">The stream representing the local file.</param>
         protected static void CopyStream(System.IO.Stream input, System.IO.Stream output)
         {
-            // Counts bytes, not seconds: copying fails once more than 16,777,216 bytes (16 MiB)
-            // have been read.
-            long timeout = 4096L * 4096;
+            // Copying fails once more than 16,777,216 bytes (16 MiB) have been read.
+            long bytesLeft = 4096L * 4096;
             byte[] buffer = new byte[4096];
             int bytesRead;
             while (true)
@@ -305,8 +304,8 @@ namespace dnget
                 output.Write(buffer, 0, bytesRead);
                 // The counter drops by the bytes read, so small reads from a slow stream use up
                 // the limit no faster than full buffers do.
-                timeout -= bytesRead;
-                if (timeout < 0)
+                bytesLeft -= bytesRead;
+                if (bytesLeft < 0)
                 {
                     // The caller's catch block reports this as a failed download.
                     throw new System.IO.IOException("Timeout or download too large.");
