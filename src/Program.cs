@@ -127,12 +127,11 @@ namespace dnget
         {
             CmdReturn CmdReturnData = new CmdReturn();
 
-            string URL = ResourceName;
             System.Net.HttpWebResponse resp = null;
            
             try
             {   // Make request
-                System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(URL);
+                System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(ResourceName);
                 resp = (System.Net.HttpWebResponse)req.GetResponse();
                 
                 System.IO.Stream theStream = resp.GetResponseStream();
@@ -179,7 +178,7 @@ namespace dnget
             }
             catch (Exception e)
             {
-                Console.WriteLine("Error processing " + URL);
+                Console.WriteLine("Error processing " + ResourceName);
                 Console.WriteLine(e.Message + "\r\nCheck your save path and source URL for valid resource.");
                 // Clearing the name signals failure to MainProcess, which then prints no success
                 // line.
