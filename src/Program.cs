@@ -320,14 +320,12 @@ namespace dnget
         /// <returns></returns>
         protected static string DNRandomFilename(string Extension)
         {
-            string retVal = "";
             System.Random RndGen = new Random();
             // Yields 0 to 9998 with no zero padding, so this part is one to four digits long.
             int RandomNumber = RndGen.Next(0, 9999);
             // On 14 March 2011, a value of 257 and ".jpg" give "031411257.jpg", while a value of
             // 4821 gives "0314114821.jpg".
-            retVal = DateTime.Now.ToString("MMddyy") + RandomNumber.ToString() + Extension;
-            return retVal;
+            return DateTime.Now.ToString("MMddyy") + RandomNumber.ToString() + Extension;
         }
     } // of Program
 
