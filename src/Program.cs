@@ -313,7 +313,7 @@ namespace dnget
         }
 
         /// <summary>
-        /// Generaters an output filename in the format of: mmddyyrrrr.ext 
+        /// Generates an output filename in the format of: mmddyyrrrr.ext 
         /// where mm=month, dd=day of month, yy=year, rrrrr=pseudo random number, ext=file extension
         /// </summary>
         /// <param name="Extension">File extension matching content-type.</param>
